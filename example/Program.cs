@@ -8,6 +8,7 @@ using GhostCamExample;
 using UnityEngine;
 
 var scene = new Scene(args.FirstOrDefault());
+KeyCode[] pressed = Array.Empty<KeyCode>();
 Console.WriteLine("ready: press KEY... | frame [N] | eye X Y Z [YAW] | state NAME | chat on|off | menu on|off | stop | set KEY VALUE | labels");
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -21,13 +22,13 @@ while ((line = Console.ReadLine()) != null)
             case null:
                 break;
             case "press":
-                KeyCode[] keys = words.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
-                Console.WriteLine(scene.Frame(keys));
+                pressed = words.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
                 break;
             case "frame":
                 for (int n = words.Length > 1 ? int.Parse(words[1]) : 1; n > 0; n--)
                 {
-                    Console.WriteLine(scene.Frame());
+                    Console.WriteLine(scene.Frame(pressed));
+                    pressed = Array.Empty<KeyCode>();
                 }
                 break;
             case "eye":
