@@ -112,7 +112,7 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(definition, typeof(T), description)
         {
-            _value = (T)(description.AcceptableValues?.Clamp(defaultValue!) ?? defaultValue!);
+            _value = Clamp(defaultValue);
         }
 
         public event EventHandler? SettingChanged;
@@ -123,7 +123,7 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                T clamped = (T)(Description.AcceptableValues?.Clamp(value!) ?? value!);
+                T clamped = Clamp(value);
                 if (Equals(clamped, _value))
                 {
                     return;
@@ -132,6 +132,8 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
+
+        private T Clamp(T value) => (T)(Description.AcceptableValues?.Clamp(value!) ?? value!);
 
         public override object BoxedValue
         {
