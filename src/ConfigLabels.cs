@@ -110,7 +110,10 @@ namespace GhostCam
             }
             else
             {
-                return; // not one of our labels
+                // Not one of our labels. A tracked component reused for other text stops being
+                // tracked, so RefreshAll does not write the old label over it.
+                Tracked.RemoveAll(t => ReferenceEquals(t.Target!.Target, __instance));
+                return;
             }
 
             // The English text is tracked so a refresh can translate from it either way. During
