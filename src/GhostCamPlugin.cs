@@ -242,7 +242,7 @@ namespace GhostCam
         /// </summary>
         private static bool _eyeLogged;
 
-        // Camera-side smoothing state. Reset whenever smoothing is turned off.
+        // Camera-side smoothing state. Reset whenever smoothing is turned off or first-person is switched on.
         private static Vector3 _smoothPosition;
         private static Quaternion _smoothRotation = Quaternion.identity;
         /// <summary>
@@ -362,6 +362,7 @@ namespace GhostCam
                     else
                     {
                         _eyeLogged = false;
+                        _smoothReady = false;
                     }
                 }
             }
