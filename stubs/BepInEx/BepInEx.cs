@@ -191,7 +191,8 @@ namespace BepInEx.Configuration
         }
 
         public KeyCode MainKey { get; }
-        public IEnumerable<KeyCode> Modifiers => _modifiers;
+        // A default shortcut holds no array; it has no modifiers.
+        public IEnumerable<KeyCode> Modifiers => _modifiers ?? Array.Empty<KeyCode>();
 
         // "F" or "F + LeftControl": the main key first, then the modifiers.
         public static KeyboardShortcut Deserialize(string str)
@@ -201,8 +202,8 @@ namespace BepInEx.Configuration
         }
 
         // The main key went down this frame while every modifier is held.
-        public bool IsDown() => Input.GetKeyDown(MainKey) && (_modifiers ?? Array.Empty<KeyCode>()).All(Input.GetKey);
+        public bool IsDown() => Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
-        public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers ?? Array.Empty<KeyCode>()));
+        public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
     }
 }
