@@ -81,7 +81,7 @@ namespace GhostCam
 
             // Bound first, with a fixed two-language description, because Chinese is resolved from
             // this entry's value and every later T call depends on it.
-            Language = Config.Bind("General", "Language", UiLanguage.Auto, "Auto 跟随游戏语言；Chinese / English 强制指定。\nAuto follows the game language; Chinese / English force it.");
+            Language = Config.Bind("General", "Language", UiLanguage.Auto, LanguageCn + "\n" + LanguageEn);
             Chinese = ResolveChinese(Language.Value);
 
             Enabled = Config.Bind("General", "Enabled", true, T(EnabledCn, EnabledEn));
