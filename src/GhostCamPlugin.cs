@@ -499,9 +499,6 @@ namespace GhostCam
                 _smoothTarget = null;
             }
 
-            Vector3 spectatePosition = targetPosition;
-            Quaternion spectateRotation = targetRotation;
-
             if (CameraAim.Instance != null)
             {
                 CameraAim.Instance.transform.localPosition = Vector3.zero;
@@ -514,13 +511,13 @@ namespace GhostCam
             }
 
             // The spectate transform and the main camera both get the same pose.
-            sc.transform.position = spectatePosition;
-            sc.transform.rotation = spectateRotation;
+            sc.transform.position = targetPosition;
+            sc.transform.rotation = targetRotation;
 
             if (cam != null)
             {
-                cam.transform.position = spectatePosition;
-                cam.transform.rotation = spectateRotation;
+                cam.transform.position = targetPosition;
+                cam.transform.rotation = targetRotation;
                 // The near plane sits 1 cm from the camera and fog starts at the same distance, so
                 // surfaces close to the eye still draw.
                 cam.nearClipPlane = 0.01f;
