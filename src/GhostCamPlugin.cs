@@ -819,7 +819,7 @@ namespace GhostCam
             return field?.GetValue(null) as Dictionary<int, string>;
         }
 
-        private static bool RemoveInputValue(Dictionary<int, string>? dict, string logName, int value, out int? previousCode)
+        private static bool RemoveInputValue(Dictionary<int, string>? dict, string actionName, int value, out int? previousCode)
         {
             previousCode = null;
 
@@ -832,7 +832,7 @@ namespace GhostCam
 
                 foreach (KeyValuePair<int, string> kv in dict)
                 {
-                    if (kv.Value == logName)
+                    if (kv.Value == actionName)
                     {
                         previousCode = kv.Key;
                         // Returning right after Remove ends the loop before the enumerator
@@ -842,7 +842,7 @@ namespace GhostCam
                     }
                 }
 
-                if (dict.TryGetValue(value, out string? action) && action == logName)
+                if (dict.TryGetValue(value, out string? action) && action == actionName)
                 {
                     previousCode = value;
                     dict.Remove(value);
@@ -856,7 +856,7 @@ namespace GhostCam
             return false;
         }
 
-        private static void TryRestoreInputValue(Dictionary<int, string>? dict, string logName, int? previousCode)
+        private static void TryRestoreInputValue(Dictionary<int, string>? dict, string actionName, int? previousCode)
         {
             if (dict == null || !previousCode.HasValue)
             {
@@ -872,13 +872,13 @@ namespace GhostCam
             // Keep an existing binding for the same action as it is.
             foreach (KeyValuePair<int, string> kv in dict)
             {
-                if (kv.Value == logName)
+                if (kv.Value == actionName)
                 {
                     return;
                 }
             }
             // Reached only when neither the saved code nor the action is still bound.
-            dict[previousCode.Value] = logName;
+            dict[previousCode.Value] = actionName;
         }
     }
 }
