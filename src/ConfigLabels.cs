@@ -110,10 +110,7 @@ namespace GhostCam
             }
             else
             {
-                // Not one of our labels. A tracked component reused for other text stops being
-                // tracked, so RefreshAll does not write the old label over it.
-                Tracked.RemoveAll(t => ReferenceEquals(t.Target!.Target, __instance));
-                return;
+                return; // not one of our labels
             }
 
             // The English text is tracked so a refresh can translate from it either way. During
@@ -367,6 +364,13 @@ namespace GhostCam
                 TextSetters[type] = prop;
             }
             if (prop == null || !prop.CanWrite)
+            {
+                return false;
+            }
+            // A component reused since for other text keeps it: only this label, in either
+            // language, is rewritten.
+            if (prop.GetValue(target, null) is string { Length: > 0 } shown && shown != english
+                && !(EnToCn.TryGetValue(english, out string? chinese) && shown == chinese))
             {
                 return false;
             }
